@@ -1,0 +1,38 @@
+using System;
+using System.Threading;
+using System.Collections.Concurrent;
+using System.Net.WebSockets;
+namespace CFWebSocketProxy
+{
+    public class ClientMessageWriter
+    {
+        private Thread monitorThread;
+        private BlockingCollection<ProxyMessage> sendMsgQ;
+        private BlockingCollection<int> sendMsgQ1;
+
+        public ClientMessageWriter(BlockingCollection<ProxyMessage> msgQ)
+        {
+            sendMsgQ = msgQ;
+            monitorThread = new Thread(new ThreadStart(this.run));
+            monitorThread.Start();
+        }
+
+        private void run()
+        {
+            while (!sendMsgQ.IsCompleted)
+            {
+                ProxyMessage msgR = (ProxyMessage)sendMsgQ.Take();
+                WebSocketConnectionManager mgr = WebSocketConnectionManager.getConnectionManager();
+                String id = msgR.getClientId();
+                WebSocketHandler context = mgr.getConnectionObject(id);
+                if (context == null)
+                {
+                    ProxyLogger.getLogger().log(ProxyLogger.LOG_INFO, "WebSocket handler is not available");
+                    continue;
+                }
+
+                context.SendMessageAsync(msgR.getMessage(), WebSocketMessageType.Text);
+            }
+        }
+    }
+}
