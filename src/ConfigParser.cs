@@ -40,7 +40,7 @@ namespace CFWebSocketProxy
         private ConfigParser()
         {
             string path = AppDomain.CurrentDomain.BaseDirectory;            
-            properties = GetProperties(path + "\\bin\\" + CONFIG_FILENAME);
+            properties = GetProperties(Path.Combine(path, "bin", CONFIG_FILENAME));
         }
 
         internal static ConfigParser getConfigParser()
