@@ -136,7 +136,7 @@ namespace CFWebSocketProxy
             try
             {
                 ProxyLogger.getLogger().log(ProxyLogger.LOG_INFO, "IOCompletion invoked");
-                if (e.SocketError == SocketError.Success)
+                if (e.SocketError == SocketError.Success && e.BytesTransferred > 0)
                 {
                     if (e.LastOperation == SocketAsyncOperation.Receive)
                     {
@@ -179,7 +179,6 @@ namespace CFWebSocketProxy
                     ProxyLogger.getLogger().log(ProxyLogger.LOG_INFO, "Connection is closed. ConnectionId : " + connectionId + ".Reason :" + e.SocketError);              
                      //Server is down. Inform server monitor thread to attempt connection.
                      ServerProxyMonitor.monitorObj.Set();
-                     ServerProxyMonitor.monitorObj.Reset();
                      this.ProcessError(e);
                     
                 }

@@ -30,7 +30,6 @@ namespace CFWebSocketProxy
             {
                 pollServerSocket(host, port);
                 monitorObj.WaitOne();
-                monitorObj.Reset();
                 reConnect = true;
                 WebSocketConnectionManager.getConnectionManager().disconnectAllClients();
                 
@@ -55,6 +54,7 @@ namespace CFWebSocketProxy
             {                
                 if (reConnect)
                 {
+                    monitorObj.Reset();
                     ProxyConnectionManager.getConnectionManager().reinitializeConnectionManager();
                 }
             }

@@ -26,8 +26,20 @@ public sealed class ServerListener
 
     public void Start()
     {
-        listener = new TcpListener(IPAddress.Loopback, port);
-        listener.Start();
+        // The site's monitor binds the port for a moment to see whether the server holds it: try again meanwhile.
+        Eventually(() =>
+        {
+            try
+            {
+                listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }, 5, "port " + port + " stays busy");
         TcpListener accepting = listener;
         Task.Run(async () =>
         {

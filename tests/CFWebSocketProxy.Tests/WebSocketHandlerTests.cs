@@ -82,4 +82,20 @@ public class WebSocketHandlerTests : IClassFixture<SiteFixture>
         await client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
         site.Server.WaitFor("38;4;" + id, out server);
     }
+
+    [Fact]
+    public async Task ClosesTheClientsWhenTheServerGoesAwayAndRelaysANewClientOnceItIsBack()
+    {
+        ClientWebSocket client = await site.Connect();
+        string id = site.Server.WaitFor(ConnectFrame, out NetworkStream server).Groups[1].Value;
+
+        site.Server.Stop();
+        Assert.Null(await Receive(client));
+
+        site.Server.Start();
+        int poolSize = ConfigParser.getConfigParser().getConnectionPoolSize();
+        ServerListener.Eventually(() => site.Server.Connections == poolSize, 30, "the pool was not rebuilt");
+        ClientWebSocket again = await site.Connect();
+        Assert.NotEqual(id, site.Server.WaitFor(ConnectFrame, out server).Groups[1].Value);
+    }
 }
