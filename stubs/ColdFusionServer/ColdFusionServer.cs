@@ -43,9 +43,13 @@ public static class ColdFusionServer
                 {
                     pending += new string(buffer, 0, count);
                     int end;
-                    while ((end = pending.IndexOf(';')) != -1 && pending.Length > end + int.Parse(pending.Substring(0, end)))
+                    while ((end = pending.IndexOf(';')) != -1)
                     {
                         int length = int.Parse(pending.Substring(0, end));
+                        if (pending.Length <= end + length)
+                        {
+                            break;
+                        }
                         Handle(pending.Substring(end + 1, length).Split(new[] { ';' }, 3), stream);
                         pending = pending.Substring(end + 1 + length);
                     }
