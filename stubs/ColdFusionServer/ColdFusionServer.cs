@@ -33,15 +33,16 @@ public static class ColdFusionServer
         using (connection)
         {
             Stream stream = connection.GetStream();
-            StreamReader reader = new StreamReader(stream, Encoding.UTF8);
-            char[] buffer = new char[8192];
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            byte[] buffer = new byte[8192];
+            char[] chars = new char[buffer.Length + 1];
             string pending = "";
             int count;
             try
             {
-                while ((count = reader.Read(buffer, 0, buffer.Length)) > 0)
+                while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    pending += new string(buffer, 0, count);
+                    pending += new string(chars, 0, decoder.GetChars(buffer, 0, count, chars, 0));
                     int end;
                     while ((end = pending.IndexOf(';')) != -1)
                     {
