@@ -28,10 +28,10 @@ namespace CFWebSocketProxy
                 {
                     if ((line == null) || (line.Equals("")) || (line.IndexOf("=") == -1))
                     {
-                        break;
+                        continue;
                     }
                     temp = line.Split("=".ToCharArray());
-                    properties.Add(temp[0], temp[1]);
+                    properties[temp[0]] = temp[1];
                 }
                 return properties;
 

@@ -16,6 +16,7 @@ namespace CFWebSocketProxy
         private IPEndPoint hostEndPoint;
         private SocketAsyncEventArgs ioReceiveEventObj;
         private string incompleteMessage;
+        private Decoder decoder = Encoding.UTF8.GetDecoder();
         private bool isSendInitiated = false;
         private BlockingCollection<ProxyMessage> pendingMsgToServer;
         private byte[] receiveBuffer = new byte[8192];
@@ -108,12 +109,12 @@ namespace CFWebSocketProxy
 
         private void OnReceive(object sender, SocketAsyncEventArgs e)
         {
-
+            this.autoSendReceiveEvents[ReceiveOperation].Set();
         }
 
         private void OnSend(object sender, SocketAsyncEventArgs e)
         {
-            this.autoSendReceiveEvents[ReceiveOperation].Set();
+            this.autoSendReceiveEvents[SendOperation].Set();
             if (e.SocketError == SocketError.Success)
             {
                 ProxyMessage pendingMsg = this.pendingMsgToServer.Take();
@@ -141,7 +142,9 @@ namespace CFWebSocketProxy
                     if (e.LastOperation == SocketAsyncOperation.Receive)
                     {
                         
-                        String msgStr = Encoding.Default.GetString(e.Buffer, 0, e.BytesTransferred);
+                        char[] chars = new char[decoder.GetCharCount(e.Buffer, 0, e.BytesTransferred)];
+                        decoder.GetChars(e.Buffer, 0, e.BytesTransferred, chars, 0);
+                        String msgStr = new String(chars);
                         ProxyLogger.getLogger().log(ProxyLogger.LOG_INFO, "Received Message from server. Msg : " + msgStr);
                         if (incompleteMessage != null)
                         {
@@ -158,14 +161,16 @@ namespace CFWebSocketProxy
 
                         Socket s = e.UserToken as Socket;
                         e.SetBuffer(receiveBuffer, 0, receiveBuffer.Length);
-                        e.Completed += new EventHandler<SocketAsyncEventArgs>(this.OnReceive);
 
                         if (s == null)
                         {
                             throw new Exception();
                         }
 
-                        s.ReceiveAsync(e);
+                        if (!s.ReceiveAsync(e))
+                        {
+                            IOCompletionHandler(s, e);
+                        }
                     }
                     else
                     {
@@ -192,6 +197,7 @@ namespace CFWebSocketProxy
         private void ProcessError(SocketAsyncEventArgs e)
         {
             Socket s = e.UserToken as Socket;
+            state = STATE_DIRTY;
             if (s.Connected)
             {
                 try
@@ -225,10 +231,14 @@ namespace CFWebSocketProxy
                 this.ioReceiveEventObj.UserToken = this.clientSocket;
                 this.ioReceiveEventObj.RemoteEndPoint = hostEndPoint;
                 this.ioReceiveEventObj.Completed += new EventHandler<SocketAsyncEventArgs>(IOCompletionHandler);
-                this.clientSocket.ReceiveAsync(ioReceiveEventObj);
+                this.ioReceiveEventObj.Completed += new EventHandler<SocketAsyncEventArgs>(this.OnReceive);
+                if (!this.clientSocket.ReceiveAsync(ioReceiveEventObj))
+                {
+                    IOCompletionHandler(clientSocket, ioReceiveEventObj);
+                }
                 WaitHandle.WaitAll(autoSendReceiveEvents);
                 
-                return Encoding.ASCII.GetString(ioReceiveEventObj.Buffer, ioReceiveEventObj.Offset, ioReceiveEventObj.BytesTransferred);
+                return Encoding.UTF8.GetString(ioReceiveEventObj.Buffer, ioReceiveEventObj.Offset, ioReceiveEventObj.BytesTransferred);
               
             }
             else
@@ -263,7 +273,7 @@ namespace CFWebSocketProxy
                         this.isSendInitiated = true;
                     }
 
-                    byte[] buffer = Encoding.ASCII.GetBytes(msg.ToString());
+                    byte[] buffer = Encoding.UTF8.GetBytes(msg.ToString());
                     SocketAsyncEventArgs sendArgs = new SocketAsyncEventArgs();
                     sendArgs.SetBuffer(buffer, 0, buffer.Length);
                     sendArgs.UserToken = clientSocket;

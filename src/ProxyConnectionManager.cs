@@ -9,6 +9,7 @@ namespace CFWebSocketProxy
     {
         private static ProxyConnectionManager instance;
         private ArrayList connections = new ArrayList();
+        private object lockObj = new object();
         private ConcurrentDictionary<ProxyConnection, int> clientSizeConnectionMap = new ConcurrentDictionary<ProxyConnection, int>();
         private ConcurrentDictionary<String, ProxyConnection> clientConnectionMap = new ConcurrentDictionary<String, ProxyConnection>();
 
@@ -111,7 +112,6 @@ namespace CFWebSocketProxy
                 return connection;
             }
 
-           object lockObj = new object(); 
            lock(lockObj)
            {
                    connection = getConnectionWithLeastClients();                         

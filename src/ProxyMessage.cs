@@ -63,14 +63,15 @@ namespace CFWebSocketProxy
         internal static ProxyMessage constructProxyMessage(String msg)
         {
             ProxyMessage message = new ProxyMessage();
-            String[] splitm = msg.Split(';');
+            String[] splitm = msg.Split(new char[] { ';' }, 3);
             if (splitm.Length > 3)
             {
                 Console.WriteLine("Invalid msg received");
             }
 
             string sendId = splitm[1];
-            string body = splitm[2];
+            string body = splitm.Length > 2 ? splitm[2] : null;
+            message.type = Convert.ToInt32(splitm[0]);
             message.clientId = sendId;
             message.message_body = body;
             return message;           

@@ -24,5 +24,9 @@ public class ProxyMessageTests
         Assert.Equal("7;3;c;", cut[0]);
         Assert.Equal(new[] { "a:{b}" }, Messages(cut));
         Assert.Equal(new[] { "c:{d}" }, Messages(ProxyMessage.parseProxyMessages(cut[0] + "{d}")));
+
+        object[] parsed = ProxyMessage.parseProxyMessages("3;4;a9;3;c;{d;e}");
+        Assert.Equal(new[] { "a:", "c:{d;e}" }, Messages(parsed));
+        Assert.Equal(new[] { "3;4;a", "9;3;c" }, ((ArrayList)parsed[1]).Cast<ProxyMessage>().Select(m => m.ToString()).ToArray());
     }
 }

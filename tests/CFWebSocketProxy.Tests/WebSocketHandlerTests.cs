@@ -74,8 +74,14 @@ public class WebSocketHandlerTests : IClassFixture<SiteFixture>
         string json = "{\"text\":\"hello\"}";
         site.Server.WaitFor(Regex.Escape((id.Length + json.Length + 3) + ";2;" + id + ";" + json), out server);
 
+        // Braces already in the first frame, and a character whose two UTF-8 bytes fall in two frames.
+        byte[] bytes = Encoding.UTF8.GetBytes("{\"text\":{},\"more\":\"caf\u00e9\"}");
+        await client.SendAsync(new ArraySegment<byte>(bytes, 0, 23), WebSocketMessageType.Text, false, CancellationToken.None);
+        await client.SendAsync(new ArraySegment<byte>(bytes, 23, bytes.Length - 23), WebSocketMessageType.Text, true, CancellationToken.None);
+        site.Server.WaitFor(Regex.Escape(";2;" + id + ";" + Encoding.UTF8.GetString(bytes)), out server);
+
         string frame = "3;" + id + ";{\"reply\":1}";
-        byte[] bytes = Encoding.UTF8.GetBytes(frame.Length + ";" + frame);
+        bytes = Encoding.UTF8.GetBytes(frame.Length + ";" + frame);
         server.Write(bytes, 0, bytes.Length);
         Assert.Equal("{\"reply\":1}", await Receive(client));
 
@@ -91,6 +97,7 @@ public class WebSocketHandlerTests : IClassFixture<SiteFixture>
 
         site.Server.Stop();
         Assert.Null(await Receive(client));
+        ClientWebSocket whileDown = await site.Connect();
 
         site.Server.Start();
         int poolSize = ConfigParser.getConfigParser().getConnectionPoolSize();

@@ -73,6 +73,7 @@ public class WebSocketHandler : HttpTaskAsyncHandler
         this.clientId = Guid.NewGuid().ToString();
         this.OnOpen();
         string incompleteMsg = null;
+        Decoder decoder = Encoding.UTF8.GetDecoder();
         WebSocketConnectionManager.getConnectionManager().addConnectionObject(this.clientId, this);
 
         try
@@ -85,7 +86,9 @@ public class WebSocketHandler : HttpTaskAsyncHandler
                 switch (result.MessageType)
                 {
                     case WebSocketMessageType.Text:
-                        string message = Encoding.UTF8.GetString(buffer.Array, 0, result.Count);
+                        char[] chars = new char[decoder.GetCharCount(buffer.Array, 0, result.Count)];
+                        decoder.GetChars(buffer.Array, 0, result.Count, chars, 0);
+                        string message = new string(chars);
                         ProxyLogger.getLogger().log(ProxyLogger.LOG_DEBUG, "Received message " + message);
                         if (traceLogFile != null)
                         {
@@ -97,7 +100,7 @@ public class WebSocketHandler : HttpTaskAsyncHandler
                             message = incompleteMsg + message;
                             incompleteMsg = null;
                         }
-                        if (isCompleteMsg(message))
+                        if (result.EndOfMessage && isCompleteMsg(message))
                         {
                             this.OnMessageReceived(message);
                         }
