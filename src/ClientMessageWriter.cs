@@ -21,9 +21,9 @@ namespace CFWebSocketProxy
         {
             while (!sendMsgQ.IsCompleted)
             {
-                ProxyMessage msgR = (ProxyMessage)sendMsgQ.Take();
+                ProxyMessage msg = (ProxyMessage)sendMsgQ.Take();
                 WebSocketConnectionManager mgr = WebSocketConnectionManager.getConnectionManager();
-                String id = msgR.getClientId();
+                String id = msg.getClientId();
                 WebSocketHandler context = mgr.getConnectionObject(id);
                 if (context == null)
                 {
@@ -31,7 +31,7 @@ namespace CFWebSocketProxy
                     continue;
                 }
 
-                context.SendMessageAsync(msgR.getMessage(), WebSocketMessageType.Text);
+                context.SendMessageAsync(msg.getMessage(), WebSocketMessageType.Text);
             }
         }
     }

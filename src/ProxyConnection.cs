@@ -36,7 +36,7 @@ namespace CFWebSocketProxy
 
         public static String STATE_CONNECTED = "connected";
         public static String STATE_DIRTY = "dirty";
-        public static String STATE_NOTONNECTED = "notconnected";
+        public static String STATE_NOTCONNECTED = "notconnected";
         public static String STATE_IDLE = "idle";
         public static String STATE_BUSY = "busy";
         public static String STATE_SELECTED = "selected";
@@ -50,7 +50,7 @@ namespace CFWebSocketProxy
             IPAddress[] addressList = hostEntry.AddressList;
             hostEndPoint = new IPEndPoint(addressList[addressList.Length - 1], port);
             clientSocket = new Socket(hostEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-            state = STATE_NOTONNECTED;
+            state = STATE_NOTCONNECTED;
             msgWriter = new ClientMessageWriter(clientMsgSendQ);
         }
 

@@ -63,15 +63,15 @@ namespace CFWebSocketProxy
         internal static ProxyMessage constructProxyMessage(String msg)
         {
             ProxyMessage message = new ProxyMessage();
-            String[] splitm = msg.Split(new char[] { ';' }, 3);
-            if (splitm.Length > 3)
+            String[] parts = msg.Split(new char[] { ';' }, 3);
+            if (parts.Length > 3)
             {
                 Console.WriteLine("Invalid msg received");
             }
 
-            string sendId = splitm[1];
-            string body = splitm.Length > 2 ? splitm[2] : null;
-            message.type = Convert.ToInt32(splitm[0]);
+            string sendId = parts[1];
+            string body = parts.Length > 2 ? parts[2] : null;
+            message.type = Convert.ToInt32(parts[0]);
             message.clientId = sendId;
             message.message_body = body;
             return message;           
@@ -117,8 +117,8 @@ namespace CFWebSocketProxy
                     {
                         return new Object[] { tmp, messageList };
                     }
-                    string msg1 = remaining.Substring(0, len);
-                    ProxyMessage pMsg = constructProxyMessage(msg1);
+                    string frame = remaining.Substring(0, len);
+                    ProxyMessage pMsg = constructProxyMessage(frame);
                     if (pMsg != null)
                     {
                         messageList.Add(pMsg);

@@ -44,9 +44,9 @@ namespace CFWebSocketProxy
                 {
                        IPHostEntry hostEntry = Dns.Resolve(host);
                        IPAddress ipAddress = System.Net.IPAddress.Parse(hostEntry.AddressList[0].ToString());
-                       TcpListener listner = new TcpListener(ipAddress, port);
-                       listner.Start();
-                       listner.Stop();
+                       TcpListener listener = new TcpListener(ipAddress, port);
+                       listener.Start();
+                       listener.Stop();
                        Thread.Sleep(10000);
                 }
             }

@@ -291,12 +291,12 @@ public class WebSocketHandler : HttpTaskAsyncHandler
                 }
             }
 
-            var extABuffer = new ArraySegment<byte>(new byte[8192]);
-            extABuffer = new ArraySegment<byte>(
+            var buffer = new ArraySegment<byte>(new byte[8192]);
+            buffer = new ArraySegment<byte>(
                 Encoding.UTF8.GetBytes(message));
              ProxyLogger.getLogger().log(ProxyLogger.LOG_INFO, "Sending Message to client. Msg :" + message);
             sendTask =
-            this.SendMessageAsync(extABuffer, WebSocketMessageType.Text);
+            this.SendMessageAsync(buffer, WebSocketMessageType.Text);
 
             sendTask.Wait();
             
@@ -308,16 +308,16 @@ public class WebSocketHandler : HttpTaskAsyncHandler
         
             lock (sendQ)
             {
-                String msgIn1;
+                String queuedMsg;
 
                 while (!sendQ.IsEmpty)
                 {
-                    if (sendQ.TryDequeue(out msgIn1))
+                    if (sendQ.TryDequeue(out queuedMsg))
                     {
-                        ProxyLogger.getLogger().log(ProxyLogger.LOG_INFO, "Taking msg from sendingQ to client. Msg :" + msgIn1);
-                        if (msgIn1 != null)
+                        ProxyLogger.getLogger().log(ProxyLogger.LOG_INFO, "Taking msg from sendingQ to client. Msg :" + queuedMsg);
+                        if (queuedMsg != null)
                         {
-                            this.SendMessageAsync(msgIn1, WebSocketMessageType.Text);
+                            this.SendMessageAsync(queuedMsg, WebSocketMessageType.Text);
                         }
                     }
                 }
