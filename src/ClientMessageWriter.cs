@@ -21,7 +21,7 @@ namespace CFWebSocketProxy
         {
             while (!sendMsgQ.IsCompleted)
             {
-                ProxyMessage msg = (ProxyMessage)sendMsgQ.Take();
+                ProxyMessage msg = sendMsgQ.Take();
                 WebSocketConnectionManager mgr = WebSocketConnectionManager.getConnectionManager();
                 String id = msg.getClientId();
                 WebSocketHandler context = mgr.getConnectionObject(id);

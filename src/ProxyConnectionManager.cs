@@ -43,9 +43,9 @@ namespace CFWebSocketProxy
 
             if (!reinit)
             {
-                ServerProxyMonitor.monitorProxyServer(host, Convert.ToInt32(port));
+                ServerProxyMonitor.monitorProxyServer(host, port);
             }
-            for (int i = 0; i < Convert.ToInt32(noOfchannels); i++)
+            for (int i = 0; i < noOfchannels; i++)
             {
                 ProxyConnection newCon = new ProxyConnection(Convert.ToString(i), host, port, maxPacketSize, msgQSize);
                 try
@@ -90,7 +90,7 @@ namespace CFWebSocketProxy
             int max = Int32.MaxValue;
             foreach (KeyValuePair<ProxyConnection, int> record in clientSizeConnectionMap)
             {
-                ProxyConnection cur = (ProxyConnection) record.Key;
+                ProxyConnection cur = record.Key;
                 int noOfClients = record.Value;
                 if (cur.getState() != ProxyConnection.STATE_DIRTY && noOfClients < max)
                 {

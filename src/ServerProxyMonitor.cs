@@ -43,7 +43,7 @@ namespace CFWebSocketProxy
                 while (true)
                 {
                        IPHostEntry hostEntry = Dns.Resolve(host);
-                       IPAddress ipAddress = System.Net.IPAddress.Parse(hostEntry.AddressList[0].ToString());
+                       IPAddress ipAddress = hostEntry.AddressList[0];
                        TcpListener listener = new TcpListener(ipAddress, port);
                        listener.Start();
                        listener.Stop();

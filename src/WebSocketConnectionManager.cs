@@ -40,7 +40,7 @@ public class WebSocketConnectionManager
 
         internal void disconnectAllClients()
         {
-            foreach (WebSocketHandler wHandler in (ICollection)websocketConnections.Values)
+            foreach (WebSocketHandler wHandler in websocketConnections.Values)
             {
                 wHandler.onCloseServer();
             }            

@@ -143,7 +143,6 @@ public class WebSocketHandler : HttpTaskAsyncHandler
         {
             return null;
         }
-        msg.LastIndexOf("{");
 
          string im = msg.Substring(msg.LastIndexOf("{"));
          return im;
@@ -175,7 +174,7 @@ public class WebSocketHandler : HttpTaskAsyncHandler
         }
         catch(Exception e)
         {
-            ProxyLogger.getLogger().log(ProxyLogger.LOG_DEBUG, "Error occured while writing message to server. Error:"+e.StackTrace.ToString());
+            ProxyLogger.getLogger().log(ProxyLogger.LOG_DEBUG, "Error occured while writing message to server. Error:"+e.StackTrace);
         }
     }
 
@@ -207,7 +206,7 @@ public class WebSocketHandler : HttpTaskAsyncHandler
 
     protected virtual void OnError(Exception ex)
     {
-        ProxyLogger.getLogger().log(ProxyLogger.LOG_INFO, "Error occured at websocket channel. Client is disconnected. ClientId :" + clientId + "Error :"+ex.StackTrace.ToString());
+        ProxyLogger.getLogger().log(ProxyLogger.LOG_INFO, "Error occured at websocket channel. Client is disconnected. ClientId :" + clientId + "Error :"+ex.StackTrace);
         this.OnClosed();
     }
 
@@ -291,8 +290,7 @@ public class WebSocketHandler : HttpTaskAsyncHandler
                 }
             }
 
-            var buffer = new ArraySegment<byte>(new byte[8192]);
-            buffer = new ArraySegment<byte>(
+            var buffer = new ArraySegment<byte>(
                 Encoding.UTF8.GetBytes(message));
              ProxyLogger.getLogger().log(ProxyLogger.LOG_INFO, "Sending Message to client. Msg :" + message);
             sendTask =
